@@ -1,0 +1,12 @@
+namespace PdfUnlocker.Models
+{
+    public enum PdfWorkStatus
+    {
+        Queued,
+        Processing,
+        WaitingPassword,
+        Success,
+        Failed,
+        Skipped
+    }
+}

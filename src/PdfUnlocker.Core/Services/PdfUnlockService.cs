@@ -1,0 +1,199 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using PdfUnlocker.Models;
+using PDFtoImage;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
+using PigDocument = UglyToad.PdfPig.PdfDocument;
+
+namespace PdfUnlocker.Services
+{
+    /// <summary>The PDF operations behind the main window and its dialogs.</summary>
+    public static class PdfUnlockService
+    {
+        public const string OutputFolderName = "PDF Password Remover";
+
+        /// <summary>Pages a preview shows without a licence.</summary>
+        public const int TrialPreviewPages = 3;
+
+        public static string BaseOutputFolder =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), OutputFolderName);
+
+        /// <summary>The folder itself when it already is a "PDF Password Remover" folder, else that folder inside it. Creates nothing.</summary>
+        public static string EnsureParentFolder(string folder)
+        {
+            var trimmed = folder.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return string.Equals(Path.GetFileName(trimmed), OutputFolderName, StringComparison.OrdinalIgnoreCase)
+                ? trimmed
+                : Path.Combine(trimmed, OutputFolderName);
+        }
+
+        /// <summary>Whether the item's unlocked copy is there to merge, split, print, convert or preview.</summary>
+        public static bool HasExportSource(PdfWorkItem item)
+        {
+            return !string.IsNullOrEmpty(item.OutputPath) && File.Exists(item.OutputPath);
+        }
+
+        /// <summary>The PDF files among dropped or picked paths: files ending in ".pdf" and the PDFs at the top level of folders.</summary>
+        public static List<string> CollectPdfFiles(IEnumerable<string> paths, ICollection<string> skipped)
+        {
+            var pdfs = new List<string>();
+            foreach (var path in paths)
+            {
+                if (Directory.Exists(path))
+                {
+                    pdfs.AddRange(Directory.EnumerateFiles(path).Where(IsPdf).OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
+                }
+                else if (File.Exists(path) && IsPdf(path))
+                {
+                    pdfs.Add(path);
+                }
+                else
+                {
+                    skipped.Add(path);
+                }
+            }
+
+            return pdfs;
+        }
+
+        private static bool IsPdf(string path) => path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Writes an unencrypted copy of the source. A file that is not a PDF throws.</summary>
+        public static UnlockResult Unlock(string sourcePath, string? password, string outputPath)
+        {
+            using var source = PdfReader.Open(sourcePath, password, PdfDocumentOpenMode.Import, args => args.Abort = true);
+            if (source == null)
+            {
+                return new UnlockResult(string.IsNullOrEmpty(password) ? UnlockStatus.PasswordRequired : UnlockStatus.WrongPassword);
+            }
+
+            using var copy = new PdfDocument();
+            foreach (var page in source.Pages)
+            {
+                copy.AddPage(page);
+            }
+
+            int pageCount = copy.PageCount;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
+            copy.Save(outputPath);
+            return new UnlockResult(UnlockStatus.Unlocked, pageCount);
+        }
+
+        public static void Merge(IEnumerable<string> sourcePaths, string outputPath)
+        {
+            using var merged = new PdfDocument();
+            foreach (var path in sourcePaths)
+            {
+                using var source = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+                foreach (var page in source.Pages)
+                {
+                    merged.AddPage(page);
+                }
+            }
+
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
+            merged.Save(outputPath);
+        }
+
+        /// <summary>Plans the parts the split dialog lists: pages spread evenly, earlier parts taking the remainder.</summary>
+        public static List<SplitPart> CalculateSplitParts(string fileName, int totalPages, long fileSize, SplitOptions options)
+        {
+            int bySize = options.MaxSizeMb > 0 ? (int)Math.Ceiling(fileSize / (options.MaxSizeMb * 1024 * 1024)) : 1;
+            int count = options.Mode switch
+            {
+                SplitMode.ByNumberOfFiles => options.NumberOfParts,
+                SplitMode.ByFileSize => bySize,
+                _ => Math.Max(options.NumberOfParts, bySize)
+            };
+            count = Math.Clamp(count, 1, Math.Max(1, totalPages));
+
+            var name = Path.GetFileNameWithoutExtension(fileName);
+            var parts = new List<SplitPart>();
+            int start = 1;
+            for (int i = 1; i <= count; i++)
+            {
+                int pages = totalPages / count + (i <= totalPages % count ? 1 : 0);
+                parts.Add(new SplitPart
+                {
+                    FileName = $"{name}_part{i}.pdf",
+                    StartPage = start,
+                    EndPage = start + pages - 1,
+                    EstimatedBytes = totalPages > 0 ? fileSize * pages / totalPages : 0
+                });
+                start += pages;
+            }
+
+            return parts;
+        }
+
+        /// <summary>Writes each planned part into the folder and returns the written paths.</summary>
+        public static List<string> Split(string sourcePath, IEnumerable<SplitPart> parts, string outputFolder)
+        {
+            Directory.CreateDirectory(outputFolder);
+            using var source = PdfReader.Open(sourcePath, PdfDocumentOpenMode.Import);
+            var written = new List<string>();
+            foreach (var part in parts)
+            {
+                using var document = new PdfDocument();
+                for (int page = part.StartPage; page <= part.EndPage; page++)
+                {
+                    document.AddPage(source.Pages[page - 1]);
+                }
+
+                var path = Path.Combine(outputFolder, part.FileName);
+                document.Save(path);
+                written.Add(path);
+            }
+
+            return written;
+        }
+
+        /// <summary>One .docx holding the text of every page of the sources: a paragraph per line, a page break between pages.</summary>
+        public static void ConvertToWord(IEnumerable<string> sourcePaths, string outputDocx)
+        {
+            var body = new Body();
+            bool firstPage = true;
+            foreach (var path in sourcePaths)
+            {
+                using var pdf = PigDocument.Open(path);
+                foreach (var page in pdf.GetPages())
+                {
+                    if (!firstPage)
+                    {
+                        body.Append(new Paragraph(new Run(new Break { Type = BreakValues.Page })));
+                    }
+
+                    firstPage = false;
+                    foreach (var line in ContentOrderTextExtractor.GetText(page).Split('\n'))
+                    {
+                        body.Append(new Paragraph(new Run(new Text(line.TrimEnd('\r')) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve })));
+                    }
+                }
+            }
+
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputDocx))!);
+            using var word = WordprocessingDocument.Create(outputDocx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+            word.AddMainDocumentPart().Document = new Document(body);
+        }
+
+        /// <summary>PNG images of the pages; only the first pages of a longer document when restricted.</summary>
+        public static PreviewResult RenderPreview(string path, bool restricted, int dpi = 96)
+        {
+            var bytes = File.ReadAllBytes(path);
+            int total = Conversion.GetPageCount(bytes);
+            int shown = restricted ? Math.Min(TrialPreviewPages, total) : total;
+            var result = new PreviewResult { TotalPages = total, PreviewPages = shown, IsRestricted = restricted && total > shown };
+            var options = new RenderOptions(Dpi: dpi);
+            for (int page = 0; page < shown; page++)
+            {
+                using var png = new MemoryStream();
+                Conversion.SavePng(png, bytes, page, options: options);
+                result.Pages.Add(png.ToArray());
+            }
+
+            return result;
+        }
+    }
+}
