@@ -36,12 +36,39 @@ namespace PdfUnlocker.Tests
         }
 
         [Fact]
-        public void Unlock_OfAFileThatIsNotAPdf_Throws()
+        public async Task UnlockItem_AsksAgainAfterAWrongPassword_ThenMarksTheItemUnlocked()
         {
-            var source = _pdf.Path("notes.pdf");
-            File.WriteAllText(source, "just some text");
+            var item = new PdfWorkItem(_pdf.CreateEncrypted("report.pdf", "secret", "One", "Two", "Three"));
+            var asked = new List<string>();
+            var answers = new Queue<string>(new[] { "guess", "secret" });
 
-            Assert.ThrowsAny<Exception>(() => PdfUnlockService.Unlock(source, null, _pdf.Path("notes_unlocked.pdf")));
+            await PdfUnlockService.UnlockItemAsync(item, _pdf.Path("out"), (file, message) =>
+            {
+                asked.Add($"{file}: {message}");
+                return Task.FromResult<string?>(answers.Dequeue());
+            });
+
+            Assert.Equal(2, asked.Count);
+            Assert.Contains("needs a password", asked[0]);
+            Assert.Contains("wrong", asked[1]);
+            Assert.Equal((PdfWorkStatus.Success, 3, _pdf.Path("out/report_unlocked.pdf")), (item.Status, item.PageCount, item.OutputPath));
+            Assert.True(PdfUnlockService.HasExportSource(item));
+        }
+
+        [Fact]
+        public async Task UnlockItem_WaitsForThePasswordWhenTheUserCancels_AndFailsForAFileThatIsNotAPdf()
+        {
+            var locked = new PdfWorkItem(_pdf.CreateEncrypted("locked.pdf", "secret", "Text"));
+            var broken = new PdfWorkItem(_pdf.Path("broken.pdf"));
+            File.WriteAllText(broken.FilePath, "not a pdf");
+
+            await PdfUnlockService.UnlockItemAsync(locked, _pdf.Folder, (_, _) => Task.FromResult<string?>(null));
+            await PdfUnlockService.UnlockItemAsync(broken, _pdf.Folder, (_, _) => Task.FromResult<string?>(null));
+
+            Assert.Equal((PdfWorkStatus.WaitingPassword, "Needs Password", null), (locked.Status, locked.Message, locked.OutputPath));
+            Assert.Equal(PdfWorkStatus.Failed, broken.Status);
+            Assert.NotEmpty(broken.Message);
+            Assert.Null(broken.OutputPath);
         }
 
         [Fact]

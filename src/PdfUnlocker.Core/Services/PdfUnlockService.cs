@@ -81,6 +81,47 @@ namespace PdfUnlocker.Services
             return new UnlockResult(UnlockStatus.Unlocked, pageCount);
         }
 
+        /// <summary>
+        /// Unlocks a queue item into "{name}_unlocked.pdf" in the folder, asking for the password while it is missing or wrong.
+        /// The prompt gets the file name and why it asks, and answers null when the user cancels.
+        /// </summary>
+        public static async Task UnlockItemAsync(PdfWorkItem item, string outputFolder, Func<string, string, Task<string?>> promptPassword)
+        {
+            item.Status = PdfWorkStatus.Processing;
+            var outputPath = Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(item.FileName) + "_unlocked.pdf");
+            string? password = null;
+            try
+            {
+                while (true)
+                {
+                    var result = await Task.Run(() => Unlock(item.FilePath, password, outputPath));
+                    if (result.Status == UnlockStatus.Unlocked)
+                    {
+                        item.PageCount = result.PageCount;
+                        item.OutputPath = outputPath;
+                        item.Message = "Password removed";
+                        item.Status = PdfWorkStatus.Success;
+                        return;
+                    }
+
+                    password = await promptPassword(item.FileName, result.Status == UnlockStatus.PasswordRequired
+                        ? "This file needs a password to open. Enter it to remove the protection."
+                        : "The password was wrong. Please try again.");
+                    if (password == null)
+                    {
+                        item.Message = "Needs Password";
+                        item.Status = PdfWorkStatus.WaitingPassword;
+                        return;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                item.Message = ex.Message;
+                item.Status = PdfWorkStatus.Failed;
+            }
+        }
+
         public static void Merge(IEnumerable<string> sourcePaths, string outputPath)
         {
             using var merged = new PdfDocument();

@@ -1,5 +1,7 @@
 using System;using System.Windows;
 namespace PdfUnlocker.Views{
+public enum WordOptionChoice{Merged,Separate,Cancel}
+
 /// <summary>Clean choice dialog for Word DOCX conversion strategy.</summary>
 public partial class WordOptionsDialog:Window
 {
