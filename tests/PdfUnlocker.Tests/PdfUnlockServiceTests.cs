@@ -118,19 +118,45 @@ namespace PdfUnlocker.Tests
             Assert.Equal("report_part1.pdf  -  pages 1-3  (~0.0 MB)", plan[0].ToString());
         }
 
-        [Fact]
-        public void ConvertToWord_PutsEachPagesTextInOneDocumentWithPageBreaks()
+        private PdfWorkItem Unlocked(string name, params string[] pageTexts)
         {
-            var first = _pdf.Create("a.pdf", "Alpha text", "Beta text");
-            var second = _pdf.Create("b.pdf", "Gamma text");
-            var output = _pdf.Path("Merged.docx");
+            var item = new PdfWorkItem(_pdf.Path(name));
+            item.OutputPath = _pdf.Create("unlocked-" + name, pageTexts);
+            return item;
+        }
 
-            PdfUnlockService.ConvertToWord(new[] { first, second }, output);
+        [Fact]
+        public void ConvertItemsToWord_MergedWritesOneDocumentWithEveryPage_SeparateOnePerFile()
+        {
+            var items = new[] { Unlocked("a.pdf", "Alpha text", "Beta text"), Unlocked("b.pdf", "Gamma text") };
 
-            using var word = WordprocessingDocument.Open(output, false);
-            var body = word.MainDocumentPart!.Document!.Body!;
-            Assert.Equal(new[] { "Alpha text", "Beta text", "Gamma text" }, body.Descendants<Text>().Select(t => t.Text).Where(t => t.Length > 0));
-            Assert.Equal(2, body.Descendants<Break>().Count(b => b.Type?.Value == BreakValues.Page));
+            var merged = PdfUnlockService.ConvertItemsToWord(items, merged: true, _pdf.Path("word"));
+            var separate = PdfUnlockService.ConvertItemsToWord(items, merged: false, _pdf.Path("word"));
+
+            Assert.Matches(@"Merged_\d{8}_\d{6}\.docx$", Assert.Single(merged));
+            using (var word = WordprocessingDocument.Open(merged[0], false))
+            {
+                var body = word.MainDocumentPart!.Document!.Body!;
+                Assert.Equal(new[] { "Alpha text", "Beta text", "Gamma text" }, body.Descendants<Text>().Select(t => t.Text).Where(t => t.Length > 0));
+                Assert.Equal(2, body.Descendants<Break>().Count(b => b.Type?.Value == BreakValues.Page));
+            }
+
+            Assert.Equal(new[] { _pdf.Path("word/a.docx"), _pdf.Path("word/b.docx") }, separate);
+            using var second = WordprocessingDocument.Open(separate[1], false);
+            Assert.Equal("Gamma text", second.MainDocumentPart!.Document!.Body!.InnerText);
+        }
+
+        [Fact]
+        public void RenderForPrint_RendersEveryPage_MergedAsOneDocument()
+        {
+            var items = new[] { Unlocked("a.pdf", "1", "2", "3", "4"), Unlocked("b.pdf", "5") };
+
+            var merged = PdfUnlockService.RenderForPrint(items, merged: true, dpi: 72);
+            var separate = PdfUnlockService.RenderForPrint(items, merged: false, dpi: 72);
+
+            Assert.Equal(5, Assert.Single(merged).Pages.Pages.Count);
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), merged[0].Name)));
+            Assert.Equal(new[] { ("a.pdf", 4), ("b.pdf", 1) }, separate.Select(d => (d.Name, d.Pages.Pages.Count)));
         }
 
         [Fact]

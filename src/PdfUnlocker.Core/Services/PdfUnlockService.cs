@@ -219,6 +219,50 @@ namespace PdfUnlocker.Services
             word.AddMainDocumentPart().Document = new Document(body);
         }
 
+        /// <summary>"Merged_{yyyyMMdd_HHmmss}" with the extension: the name of a merged output.</summary>
+        public static string MergedFileName(string extension) => $"Merged_{DateTime.Now:yyyyMMdd_HHmmss}{extension}";
+
+        /// <summary>Word documents from the items' unlocked copies: one merged document, or "{name}.docx" for each. Returns the written paths.</summary>
+        public static List<string> ConvertItemsToWord(IReadOnlyList<PdfWorkItem> items, bool merged, string outputFolder)
+        {
+            if (merged)
+            {
+                var mergedPath = Path.Combine(outputFolder, MergedFileName(".docx"));
+                ConvertToWord(items.Select(i => i.OutputPath!), mergedPath);
+                return new List<string> { mergedPath };
+            }
+
+            var written = new List<string>();
+            foreach (var item in items)
+            {
+                var path = Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(item.FileName) + ".docx");
+                ConvertToWord(new[] { item.OutputPath! }, path);
+                written.Add(path);
+            }
+
+            return written;
+        }
+
+        /// <summary>Every page of the items' unlocked copies as images to print: one merged document, or one per item.</summary>
+        public static List<(string Name, PreviewResult Pages)> RenderForPrint(IReadOnlyList<PdfWorkItem> items, bool merged, int dpi)
+        {
+            if (!merged)
+            {
+                return items.Select(i => (i.FileName, RenderPreview(i.OutputPath!, false, dpi))).ToList();
+            }
+
+            var mergedPath = Path.Combine(Path.GetTempPath(), MergedFileName(".pdf"));
+            try
+            {
+                Merge(items.Select(i => i.OutputPath!), mergedPath);
+                return new List<(string Name, PreviewResult Pages)> { (Path.GetFileName(mergedPath), RenderPreview(mergedPath, false, dpi)) };
+            }
+            finally
+            {
+                File.Delete(mergedPath);
+            }
+        }
+
         /// <summary>PNG images of the pages; only the first pages of a longer document when restricted.</summary>
         public static PreviewResult RenderPreview(string path, bool restricted, int dpi = 96)
         {

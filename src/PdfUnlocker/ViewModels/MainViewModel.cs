@@ -243,7 +243,7 @@ namespace PdfUnlocker.ViewModels
                 return;
             }
 
-            var outputPath = Path.Combine(PdfUnlockService.BaseOutputFolder, $"Merged_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");
+            var outputPath = Path.Combine(PdfUnlockService.BaseOutputFolder, PdfUnlockService.MergedFileName(".pdf"));
             if (await RunAsync("Merge PDFs", () => PdfUnlockService.Merge(chosen.Select(i => i.OutputPath!), outputPath)))
             {
                 Log($"Merged {chosen.Count} files into {Path.GetFileName(outputPath)}");
@@ -291,20 +291,7 @@ namespace PdfUnlocker.ViewModels
             }
 
             var documents = new List<(string Name, PreviewResult Pages)>();
-            bool rendered = await RunAsync("Print", () =>
-            {
-                if (choice == PrintOptionChoice.Merged)
-                {
-                    var merged = Path.Combine(Path.GetTempPath(), $"Merged_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");
-                    PdfUnlockService.Merge(targets.Select(i => i.OutputPath!), merged);
-                    documents.Add((Path.GetFileName(merged), PdfUnlockService.RenderPreview(merged, false, PrintDpi)));
-                    File.Delete(merged);
-                }
-                else
-                {
-                    documents.AddRange(targets.Select(i => (i.FileName, PdfUnlockService.RenderPreview(i.OutputPath!, false, PrintDpi))));
-                }
-            });
+            bool rendered = await RunAsync("Print", () => documents = PdfUnlockService.RenderForPrint(targets, choice == PrintOptionChoice.Merged, PrintDpi));
             if (!rendered)
             {
                 return;
@@ -363,23 +350,7 @@ namespace PdfUnlocker.ViewModels
 
             var folder = PdfUnlockService.BaseOutputFolder;
             var written = new List<string>();
-            bool converted = await RunAsync("Convert to Word", () =>
-            {
-                if (choice == WordOptionChoice.Merged)
-                {
-                    var outputPath = Path.Combine(folder, $"Merged_{DateTime.Now:yyyyMMdd_HHmmss}.docx");
-                    PdfUnlockService.ConvertToWord(targets.Select(i => i.OutputPath!), outputPath);
-                    written.Add(outputPath);
-                    return;
-                }
-
-                foreach (var item in targets)
-                {
-                    var outputPath = Path.Combine(folder, Path.GetFileNameWithoutExtension(item.FileName) + ".docx");
-                    PdfUnlockService.ConvertToWord(new[] { item.OutputPath! }, outputPath);
-                    written.Add(outputPath);
-                }
-            });
+            bool converted = await RunAsync("Convert to Word", () => written = PdfUnlockService.ConvertItemsToWord(targets, choice == WordOptionChoice.Merged, folder));
             if (converted)
             {
                 Log($"Converted to Word: {string.Join(", ", written.Select(Path.GetFileName))}");
