@@ -101,12 +101,9 @@ namespace PdfUnlocker.Services
                     File.Delete(_storagePath);
                 }
             }
-            catch (HttpRequestException)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
-                // Unreachable server: the stored licence stays until the server can answer.
-            }
-            catch (TaskCanceledException)
-            {
+                // Unreachable or silent server: the stored licence stays until the server can answer.
             }
         }
 
