@@ -58,6 +58,8 @@ namespace PdfUnlocker.Services
             return pdfs;
         }
 
+        private static void CreateParentFolder(string filePath) => Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
+
         private static bool IsPdf(string path) => path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Writes an unencrypted copy of the source. A file that is not a PDF throws.</summary>
@@ -76,7 +78,7 @@ namespace PdfUnlocker.Services
             }
 
             int pageCount = copy.PageCount;
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
+            CreateParentFolder(outputPath);
             copy.Save(outputPath);
             return new UnlockResult(UnlockStatus.Unlocked, pageCount);
         }
@@ -134,7 +136,7 @@ namespace PdfUnlocker.Services
                 }
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
+            CreateParentFolder(outputPath);
             merged.Save(outputPath);
         }
 
@@ -214,7 +216,7 @@ namespace PdfUnlocker.Services
                 }
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputDocx))!);
+            CreateParentFolder(outputDocx);
             using var word = WordprocessingDocument.Create(outputDocx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
             word.AddMainDocumentPart().Document = new Document(body);
         }
