@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
 
 namespace PdfUnlocker.Theming
@@ -40,6 +41,8 @@ namespace PdfUnlocker.Theming
 
         public static void ApplyImmersiveDarkMode(Window window, bool enabled)
         {
+            window.SetResourceReference(Control.BackgroundProperty, "Brush.Window.Background");
+            window.SetResourceReference(Control.ForegroundProperty, "Brush.Text.Primary");
             var handle = new WindowInteropHelper(window).Handle;
             if (handle == IntPtr.Zero)
             {
