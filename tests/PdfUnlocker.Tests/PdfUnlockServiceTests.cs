@@ -185,6 +185,8 @@ namespace PdfUnlocker.Tests
 
             Assert.Equal(Path.Combine(picked, "PDF Password Remover"), PdfUnlockService.EnsureParentFolder(picked));
             Assert.Equal(Path.Combine(picked, "PDF Password Remover"), PdfUnlockService.EnsureParentFolder(Path.Combine(picked, "PDF Password Remover") + Path.DirectorySeparatorChar));
+            var root = Path.GetPathRoot(picked)!;
+            Assert.Equal(Path.Combine(root, "PDF Password Remover"), PdfUnlockService.EnsureParentFolder(root));
             Assert.False(Directory.Exists(picked));
         }
 

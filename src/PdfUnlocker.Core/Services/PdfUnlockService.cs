@@ -23,7 +23,7 @@ namespace PdfUnlocker.Services
         /// <summary>The folder itself when it already is a "PDF Password Remover" folder, else that folder inside it. Creates nothing.</summary>
         public static string EnsureParentFolder(string folder)
         {
-            var trimmed = folder.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var trimmed = Path.TrimEndingDirectorySeparator(folder.Trim());
             return string.Equals(Path.GetFileName(trimmed), OutputFolderName, StringComparison.OrdinalIgnoreCase)
                 ? trimmed
                 : Path.Combine(trimmed, OutputFolderName);
