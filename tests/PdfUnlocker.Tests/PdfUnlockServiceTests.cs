@@ -56,6 +56,21 @@ namespace PdfUnlocker.Tests
         }
 
         [Fact]
+        public async Task UnlockItem_NumbersTheCopyOfASameNamedFileFromAnotherFolder_AndKeepsTheFirstCopy()
+        {
+            var first = new PdfWorkItem(_pdf.Create("report.pdf", "One", "Two"));
+            Directory.CreateDirectory(_pdf.Path("other"));
+            var second = new PdfWorkItem(_pdf.Create("other/report.pdf", "Other"));
+            var queue = new[] { first, second };
+
+            await PdfUnlockService.UnlockItemAsync(first, _pdf.Path("out"), (_, _) => Task.FromResult<string?>(null), queue.Select(i => i.OutputPath));
+            await PdfUnlockService.UnlockItemAsync(second, _pdf.Path("out"), (_, _) => Task.FromResult<string?>(null), queue.Select(i => i.OutputPath));
+
+            Assert.Equal(_pdf.Path("out/report_unlocked (2).pdf"), second.OutputPath);
+            Assert.Equal(new[] { "One", "Two" }, TestPdf.PageTexts(first.OutputPath!));
+        }
+
+        [Fact]
         public async Task UnlockItem_WaitsForThePasswordWhenTheUserCancels_AndFailsForAFileThatIsNotAPdf()
         {
             var locked = new PdfWorkItem(_pdf.CreateEncrypted("locked.pdf", "secret", "Text"));
@@ -142,8 +157,16 @@ namespace PdfUnlocker.Tests
             }
 
             Assert.Equal(new[] { _pdf.Path("word/a.docx"), _pdf.Path("word/b.docx") }, separate);
-            using var second = WordprocessingDocument.Open(separate[1], false);
-            Assert.Equal("Gamma text", second.MainDocumentPart!.Document!.Body!.InnerText);
+            using (var second = WordprocessingDocument.Open(separate[1], false))
+            {
+                Assert.Equal("Gamma text", second.MainDocumentPart!.Document!.Body!.InnerText);
+            }
+
+            var sameName = new PdfWorkItem(_pdf.Path("other/a.pdf")) { OutputPath = _pdf.Create("unlocked-other-a.pdf", "Delta text") };
+            var numbered = PdfUnlockService.ConvertItemsToWord(new[] { items[0], sameName }, merged: false, _pdf.Path("word"));
+            Assert.Equal(new[] { _pdf.Path("word/a.docx"), _pdf.Path("word/a (2).docx") }, numbered);
+            using var first = WordprocessingDocument.Open(numbered[0], false);
+            Assert.Equal("Alpha textBeta text", first.MainDocumentPart!.Document!.Body!.InnerText);
         }
 
         [Fact]

@@ -62,6 +62,18 @@ namespace PdfUnlocker.Services
 
         private static bool IsPdf(string path) => path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>"{name}{extension}" in the folder, or "{name} (2){extension}" and on while another output of the queue holds that path.</summary>
+        private static string FreeOutputPath(string folder, string name, string extension, IEnumerable<string?> taken)
+        {
+            var path = Path.Combine(folder, name + extension);
+            for (int n = 2; taken.Contains(path, StringComparer.OrdinalIgnoreCase); n++)
+            {
+                path = Path.Combine(folder, $"{name} ({n}){extension}");
+            }
+
+            return path;
+        }
+
         /// <summary>Writes an unencrypted copy of the source. A file that is not a PDF throws.</summary>
         public static UnlockResult Unlock(string sourcePath, string? password, string outputPath)
         {
@@ -84,13 +96,13 @@ namespace PdfUnlocker.Services
         }
 
         /// <summary>
-        /// Unlocks a queue item into "{name}_unlocked.pdf" in the folder, asking for the password while it is missing or wrong.
+        /// Unlocks a queue item into "{name}_unlocked.pdf" in the folder (numbered when another item's copy has that path), asking for the password while it is missing or wrong.
         /// The prompt gets the file name and why it asks, and answers null when the user cancels.
         /// </summary>
-        public static async Task UnlockItemAsync(PdfWorkItem item, string outputFolder, Func<string, string, Task<string?>> promptPassword)
+        public static async Task UnlockItemAsync(PdfWorkItem item, string outputFolder, Func<string, string, Task<string?>> promptPassword, IEnumerable<string?>? takenPaths = null)
         {
             item.Status = PdfWorkStatus.Processing;
-            var outputPath = Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(item.FileName) + "_unlocked.pdf");
+            var outputPath = FreeOutputPath(outputFolder, Path.GetFileNameWithoutExtension(item.FileName) + "_unlocked", ".pdf", takenPaths ?? []);
             string? password = null;
             try
             {
@@ -224,7 +236,7 @@ namespace PdfUnlocker.Services
         /// <summary>"Merged_{yyyyMMdd_HHmmss}" with the extension: the name of a merged output.</summary>
         public static string MergedFileName(string extension) => $"Merged_{DateTime.Now:yyyyMMdd_HHmmss}{extension}";
 
-        /// <summary>Word documents from the items' unlocked copies: one merged document, or "{name}.docx" for each. Returns the written paths.</summary>
+        /// <summary>Word documents from the items' unlocked copies: one merged document, or "{name}.docx" for each (numbered for a name met before). Returns the written paths.</summary>
         public static List<string> ConvertItemsToWord(IReadOnlyList<PdfWorkItem> items, bool merged, string outputFolder)
         {
             if (merged)
@@ -237,7 +249,7 @@ namespace PdfUnlocker.Services
             var written = new List<string>();
             foreach (var item in items)
             {
-                var path = Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(item.FileName) + ".docx");
+                var path = FreeOutputPath(outputFolder, Path.GetFileNameWithoutExtension(item.FileName), ".docx", written);
                 ConvertToWord(new[] { item.OutputPath! }, path);
                 written.Add(path);
             }

@@ -210,7 +210,7 @@ namespace PdfUnlocker.ViewModels
                 {
                     var item = _notReached[0];
                     _notReached.RemoveAt(0);
-                    await PdfUnlockService.UnlockItemAsync(item, PdfUnlockService.BaseOutputFolder, PromptPasswordFunc!);
+                    await PdfUnlockService.UnlockItemAsync(item, PdfUnlockService.BaseOutputFolder, PromptPasswordFunc!, QueueItems.Select(i => i.OutputPath));
                     Log($"{item.FileName}: {item.Message}");
                 }
             }
