@@ -62,7 +62,7 @@ namespace PdfUnlocker.Services
 
         private static bool IsPdf(string path) => path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>"{name}{extension}" in the folder, or "{name} (2){extension}" and on while another output of the queue holds that path.</summary>
+        /// <summary>"{name}{extension}" in the folder, or "{name} (2){extension}" and on while one of the taken paths is that path.</summary>
         private static string FreeOutputPath(string folder, string name, string extension, IEnumerable<string?> taken)
         {
             var path = Path.Combine(folder, name + extension);
