@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.IO.Compression;
-using DocumentFormat.OpenXml.Packaging;
 using PdfUnlocker.Models;
 using PdfUnlocker.Services;
 using PdfUnlocker.Services.Interfaces;
@@ -34,13 +32,12 @@ namespace PdfUnlocker.Views
             // Wire up interactive functions
             _vm.PickFolderFunc = () =>
             {
-                var dialog = new System.Windows.Forms.FolderBrowserDialog
+                using var dialog = new System.Windows.Forms.FolderBrowserDialog
                 {
                     Description = "Select folder for PDF files"
                 };
 
-                using var fileDialog = dialog;
-                return fileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK ? fileDialog.SelectedPath : string.Empty;
+                return dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dialog.SelectedPath : string.Empty;
             };
 
             _vm.PromptPasswordFunc = (name, message) => PromptPasswordAsync(name, message);
