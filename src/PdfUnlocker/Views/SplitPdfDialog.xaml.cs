@@ -47,7 +47,7 @@ if(_currentTarget==null)return;var opts=BuildCurrentOptions();
 int pages=Math.Max(1,_currentTarget.PageCount);long size=_currentTarget.FileSize>0?_currentTarget.FileSize:(long)pages*50000L;
 var parts=PdfUnlockService.CalculateSplitParts(_currentTarget.FileName,pages,size,opts);
 LstPartsPreview.ItemsSource=parts;TxtPreviewSummaryBadge.Text=$"{parts.Count} parts";
-double aPages=parts.Count>0?(double)pages/parts.Count:0;double aSize=parts.Count>0?(double)size/(parts.Count*1024.0*1024.0):0;
+double aPages=parts.Count>0?(double)pages/parts.Count:0;double aSize=parts.Count>0?size/(parts.Count*1024.0*1024.0):0;
 TxtPreviewDetail.Text=$"Will produce {parts.Count} files • ~{aPages:0.#} pages/file • ~{aSize:0.##} MB each";}
 private void BrowseFolder_Click(object sender,RoutedEventArgs e){string current=TxtOutputFolder.Text?.Trim()??string.Empty;using System.Windows.Forms.FolderBrowserDialog d=new(){Description="Select destination folder (files will be placed in 'PDF Password Remover' parent folder)"};d.SelectedPath=!string.IsNullOrWhiteSpace(current)&&System.IO.Directory.Exists(current)?current:PdfUnlockService.BaseOutputFolder;if(d.ShowDialog()==System.Windows.Forms.DialogResult.OK&&!string.IsNullOrWhiteSpace(d.SelectedPath))TxtOutputFolder.Text=PdfUnlockService.EnsureParentFolder(d.SelectedPath);}
 private void Split_Click(object sender,RoutedEventArgs e){
